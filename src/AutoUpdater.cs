@@ -382,7 +382,7 @@ namespace MixMasterUpdater
                 {
                     try
                     {
-                        webClient.OpenRead(zipUrl);
+                        webClient.OpenRead(zipUrl).Close();
                         totalDownloadSize = Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
                         downloadTimer.Restart();
                         webClient.DownloadFileAsync(new Uri(zipUrl), zipFile, version);
