@@ -56,13 +56,12 @@ namespace MixMasterUpdater.Tests
 
             Run(Serve());
 
-            Assert.True(updater.WaitForExit(30000));
+            WaitForGame();
             Assert.False(File.Exists(Path.Combine(game, "old.txt")));
             Assert.Equal("0002", File.ReadAllText(Path.Combine(game, "only2.txt")));
             Assert.Equal("0003", File.ReadAllText(Path.Combine(game, "data.txt")));
             Assert.Empty(Directory.GetFiles(game, "*.zip"));
             Assert.Equal("ver0003", File.ReadAllText(Path.Combine(game, ConfigFile)));
-            Assert.True(File.Exists(Path.Combine(game, "game_started.log")));
         }
 
         [Fact]
@@ -73,7 +72,7 @@ namespace MixMasterUpdater.Tests
 
             Run(closed + "\n" + Serve());
 
-            Assert.True(updater.WaitForExit(30000));
+            WaitForGame();
             Assert.Contains("Failed to fetch version info", Log());
             Assert.Equal("0001", File.ReadAllText(Path.Combine(game, "data.txt")));
             Assert.Equal("ver0001", File.ReadAllText(Path.Combine(game, ConfigFile)));
@@ -88,9 +87,8 @@ namespace MixMasterUpdater.Tests
 
             Run(Serve());
 
-            Assert.True(updater.WaitForExit(30000));
+            WaitForGame();
             Assert.False(File.Exists(Path.Combine(game, "data.txt")));
-            Assert.True(File.Exists(Path.Combine(game, "game_started.log")));
         }
 
         [Fact]
@@ -150,7 +148,7 @@ namespace MixMasterUpdater.Tests
 
             Run(Serve(), "pt_BR.UTF-8");
 
-            Assert.True(updater.WaitForExit(30000));
+            WaitForGame();
             Assert.Contains("Tentando baixar informações de versão de:", Log());
             Assert.Contains("Todas as atualizações concluídas", Log());
         }
@@ -235,13 +233,24 @@ namespace MixMasterUpdater.Tests
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
-        private void WaitForLog(string line)
+        private static void WaitUntil(Func<bool> done)
         {
-            for (int i = 0; i < 150 && !Log().Contains(line); i++)
+            for (int i = 0; i < 150 && !done(); i++)
             {
                 Thread.Sleep(200);
             }
-            Assert.Contains(line, Log());
+            Assert.True(done());
+        }
+
+        private void WaitForLog(string line)
+        {
+            WaitUntil(() => Log().Contains(line));
+        }
+
+        private void WaitForGame()
+        {
+            WaitUntil(() => File.Exists(Path.Combine(game, "game_started.log")));
+            Assert.True(updater.WaitForExit(10000));
         }
 
         private string Listed(string version)
