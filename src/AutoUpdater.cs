@@ -316,7 +316,7 @@ namespace MixMasterUpdater
             foreach (string line in lines)
             {
                 string serverVersion = line.Split('\t')[0];
-                if (serverVersion.CompareTo(localVersion) > 0)
+                if (CompareVersions(serverVersion, localVersion) > 0)
                 {
                     versionsToDownload.Add(serverVersion);
                 }
@@ -353,8 +353,15 @@ namespace MixMasterUpdater
         private string[] ParseVersionData(string data)
         {
             string[] lines = data.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            Array.Sort(lines);
+            Array.Sort(lines, (a, b) => CompareVersions(a.Split('\t')[0], b.Split('\t')[0]));
             return lines;
+        }
+
+        private static int CompareVersions(string a, string b)
+        {
+            a = a.TrimStart('0');
+            b = b.TrimStart('0');
+            return a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b);
         }
 
         private async void DownloadAndUpdate(string version)
@@ -372,6 +379,7 @@ namespace MixMasterUpdater
             tryUrl.Text = translations[lang]["downloading"];
             lblFileName.Text = string.Format(translations[lang]["downloading_file"], version);
 
+            webClient?.Dispose();
             webClient = new WebClient();
             webClient.DownloadProgressChanged += DownloadProgressChanged;
             webClient.DownloadFileCompleted += DownloadCompleted;
@@ -385,13 +393,13 @@ namespace MixMasterUpdater
                         webClient.OpenRead(zipUrl).Close();
                         totalDownloadSize = Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
                         downloadTimer.Restart();
-                        webClient.DownloadFileAsync(new Uri(zipUrl), zipFile, version);
+                        Invoke((MethodInvoker)(() => webClient.DownloadFileAsync(new Uri(zipUrl), zipFile, version)));
                     }
                     catch (Exception ex)
                     {
                         Logger.Log(string.Format(translations[lang]["system_download_update_err"], ex.Message));
                         patchBaseUrlIndex++;
-                        DownloadAndUpdate(version);
+                        Invoke((MethodInvoker)(() => DownloadAndUpdate(version)));
                     }
                 });
             }
@@ -454,7 +462,7 @@ namespace MixMasterUpdater
                 currentIndex++;
                 if (currentIndex < versionsToDownload.Count)
                 {
-                    DownloadAndUpdate(versionsToDownload[currentIndex]);
+                    Invoke((MethodInvoker)(() => DownloadAndUpdate(versionsToDownload[currentIndex])));
                 }
                 else
                 {
@@ -463,7 +471,7 @@ namespace MixMasterUpdater
                         statusLabel.Text = translations[lang]["completed"];
                     }));
                     Logger.Log(translations[lang]["system_all_updates_done"]);
-                    LaunchMixer();
+                    Invoke((MethodInvoker)LaunchMixer);
                 }
             }
             catch (Exception ex)

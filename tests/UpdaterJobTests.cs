@@ -65,12 +65,26 @@ namespace MixMasterUpdater.Tests
         }
 
         [Fact]
+        public void UpdateTakesVersionsOfMoreDigitsInNumberOrder()
+        {
+            File.WriteAllText(Path.Combine(game, ConfigFile), "ver8");
+            Patch("9", "data.txt");
+            Patch("10", "data.txt");
+
+            Run(Serve());
+
+            WaitForGame();
+            Assert.Equal("10", File.ReadAllText(Path.Combine(game, "data.txt")));
+            Assert.Equal("ver10", File.ReadAllText(Path.Combine(game, ConfigFile)));
+        }
+
+        [Fact]
         public void FailOverTakesTheUpdateFromTheNextServer()
         {
             Patch("0001", "data.txt");
-            string closed = ClosedUrl();
+            string served = Serve();
 
-            Run(closed + "\n" + Serve());
+            Run(ClosedUrl() + "\n" + served);
 
             WaitForGame();
             Assert.Contains("Failed to fetch version info", Log());
@@ -224,7 +238,12 @@ namespace MixMasterUpdater.Tests
             var start = new ProcessStartInfo("mono", "AutoUpdater.exe") { WorkingDirectory = game, UseShellExecute = false };
             start.EnvironmentVariables.Remove("LC_ALL");
             start.EnvironmentVariables["LANG"] = language;
-            updater = Process.Start(start);
+            // Now and then a start under Xvfb fails to open the display and ends before its first log line.
+            for (int attempt = 0; attempt < 3 && Log() == ""; attempt++)
+            {
+                updater = Process.Start(start);
+                WaitUntil(() => updater.HasExited || Log() != "");
+            }
         }
 
         private string Log()
