@@ -245,8 +245,7 @@ namespace MixMasterUpdater
 
         private void SetLanguage()
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            string langCode = currentCulture.TwoLetterISOLanguageName;
+            string langCode = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
             lang = translations.ContainsKey(langCode) ? langCode : "en";
         }
 
