@@ -11,7 +11,7 @@ using Xunit;
 namespace MixMasterUpdater.Tests
 {
     // Each test runs the built updater in a folder of its own, against files served on 127.0.0.1.
-    public class UpdaterJobTests : IDisposable
+    public class UpdaterTests : IDisposable
     {
         private const string PatchPath = "mixmaster/pub/mixmaster/patch/";
         private const string ConfigFile = "mixmaster.cfg";
@@ -21,7 +21,7 @@ namespace MixMasterUpdater.Tests
         private HttpListener listener;
         private Process updater;
 
-        public UpdaterJobTests()
+        public UpdaterTests()
         {
             game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
             server = Directory.CreateDirectory(Path.Combine(root, "server", PatchPath)).FullName;
